@@ -296,7 +296,17 @@ namespace CloudPCSetup {
 
                 Status(form, "正在解压...");
                 Directory.CreateDirectory(dir);
-                ZipFile.ExtractToDirectory(zipPath, dir);
+                // 逐个解压并覆盖旧文件（静默安装可以装在已有的安装上）；条目不能跳出安装目录
+                using (ZipArchive zip = ZipFile.OpenRead(zipPath)) {
+                    string root = Path.GetFullPath(dir) + Path.DirectorySeparatorChar;
+                    foreach (ZipArchiveEntry en in zip.Entries) {
+                        string p = Path.GetFullPath(Path.Combine(dir, en.FullName));
+                        if (!p.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new IOException("压缩包条目越出安装目录：" + en.FullName);
+                        if (en.Name.Length == 0) { Directory.CreateDirectory(p); continue; }
+                        Directory.CreateDirectory(Path.GetDirectoryName(p));
+                        en.ExtractToFile(p, true);
+                    }
+                }
 
                 // 加固：万一压缩包顶层多包了一层（Cloud PC\Cloud PC\CloudPC.exe），拍平到安装根目录
                 FlattenNested(dir);
@@ -330,24 +340,27 @@ namespace CloudPCSetup {
                 try { File.Delete(zipPath); } catch { }
 
                 Progress(form, 100);
-                Status(form, "安装完成。");
+                Status(form, scErr != null ? "已安装，但桌面快捷方式创建失败：" + scErr : "安装完成。");
 
                 if (silent) return true;
 
-                if (MessageBox.Show(form, "安装完成，是否立即启动“个人云电脑”？", "个人云电脑",
-                        MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) {
-                    // 不等进程、不分离：直接起 CloudPC.exe，工作目录设成安装根目录
-                    ProcessStartInfo run = new ProcessStartInfo(shortcut);
-                    run.WorkingDirectory = dir;
-                    Process.Start(run);
-                }
-                form.Close();
+                // 弹窗和关窗都回到界面线程做
+                form.Invoke((Action)(() => {
+                    if (MessageBox.Show(form, "安装完成，是否立即启动“个人云电脑”？", "个人云电脑",
+                            MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) {
+                        // 不等进程、不分离：直接起 CloudPC.exe，工作目录设成安装根目录
+                        ProcessStartInfo run = new ProcessStartInfo(shortcut);
+                        run.WorkingDirectory = dir;
+                        Process.Start(run);
+                    }
+                    form.Close();
+                }));
                 return true;
             } catch (Exception ex) {
                 Status(form, "安装失败：" + ex.Message);
                 if (form != null) {
-                    MessageBox.Show(form, "安装失败：" + ex.Message, "个人云电脑",
-                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    form.Invoke((Action)(() => MessageBox.Show(form, "安装失败：" + ex.Message, "个人云电脑",
+                        MessageBoxButtons.OK, MessageBoxIcon.Error)));
                     form.EnableInputs(true);
                 }
                 return false;
@@ -457,6 +470,12 @@ namespace CloudPCSetup {
     static class Uninstaller {
         public static void Run() {
             string dir = Path.GetDirectoryName(Application.ExecutablePath);
+            // 只卸载安装目录：从下载目录等别处运行时不删任何东西
+            if (!File.Exists(Path.Combine(dir, "CloudPC.exe"))) {
+                MessageBox.Show("这里不是“个人云电脑”的安装目录：" + dir + "\n\n请运行安装目录里的 uninstall.exe 卸载。",
+                    "个人云电脑 卸载", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             DialogResult r = MessageBox.Show(
                 "确定要卸载“个人云电脑”吗？\n\n安装目录：" + dir +
                 "\n\n卸载会删除程序文件、桌面快捷方式和系统卸载登记，不会动你的其他文件。",

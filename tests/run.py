@@ -140,8 +140,9 @@ def test_browse():
 def test_silent_install():
     r = Run()
     server("localhost", r.client)
-    assert r.silent("/DIR=" + r.path("apps")) == 0
-    check_installed(r.path(r"apps\Cloud PC"), r.path("tmp"))
+    for i in range(2):        # again over the first install
+        assert r.silent("/DIR=" + r.path("apps")) == 0
+        check_installed(r.path(r"apps\Cloud PC"), r.path("tmp"))
 
 
 def test_uninstall():
@@ -157,6 +158,15 @@ def test_uninstall():
         assert os.path.exists(REG) == (answer == "No")
         assert os.path.isfile(os.path.join(d, "CloudPC.exe"))
     wait(lambda: not os.path.exists(d), 10)
+    dl = r.path("dl")         # the setup program where it was downloaded: no install there
+    os.makedirs(dl)
+    shutil.copy(os.path.join(REPO, "src/bin/Release/net48/CloudPCSetup.exe"), dl)
+    open(os.path.join(dl, "mine.txt"), "w").close()
+    p = r.start(os.path.join(dl, "CloudPCSetup.exe"), "/uninstall")
+    click("OK")
+    assert p.wait(15) == 0
+    time.sleep(3)
+    assert sorted(os.listdir(dl)) == ["CloudPCSetup.exe", "mine.txt"]
 
 
 def test_nested_zip_is_flattened():
