@@ -120,9 +120,9 @@ namespace CloudPCSetup {
             lblTip.Text = "选择安装目录。安装程序会先从跳板读取当前服务器域名，再从该服务器下载完整客户端，装好后在桌面创建“个人云电脑”快捷方式。";
             lblTip.SetBounds(20, 16, 540, 44);
 
-            Label l2 = new Label();
-            l2.Text = "安装到：";
-            l2.SetBounds(20, 70, 60, 24);
+            Label lblDir = new Label();
+            lblDir.Text = "安装到：";
+            lblDir.SetBounds(20, 70, 60, 24);
 
             txtDir = new TextBox();
             txtDir.Text = @"C:\Program Files\Cloud PC";
@@ -155,7 +155,7 @@ namespace CloudPCSetup {
             btnGo.SetBounds(210, 250, 160, 38);
             btnGo.Click += new EventHandler(OnInstall);
 
-            Controls.AddRange(new Control[] { lblTip, l2, txtDir, btnBrowse, bar, lblStatus, btnGo });
+            Controls.AddRange(new Control[] { lblTip, lblDir, txtDir, btnBrowse, bar, lblStatus, btnGo });
         }
 
         public void SetStatus(string s) {
