@@ -326,15 +326,14 @@ namespace CloudPCSetup {
                 if (Directory.Exists(inner)) File.WriteAllText(Path.Combine(inner, "client.json"), cfg, new UTF8Encoding(false));
 
                 Status(form, "正在创建桌面快捷方式...");
-                string shortcut = Path.Combine(dir, "CloudPC.exe");
-                string scErr = CreateShortcutSafe(shortcut, dir);
+                string scErr = CreateShortcutSafe(exe, dir);
                 if (scErr != null) Status(form, "已安装，但桌面快捷方式创建失败：" + scErr);
 
                 Status(form, "正在注册卸载信息...");
                 // 卸载器复制到同一个目录里（自删除不需要外部借口）
                 string uninst = Path.Combine(dir, "uninstall.exe");
                 File.Copy(Application.ExecutablePath, uninst, true);
-                Registry.Write(dir, shortcut, uninst);
+                Registry.Write(dir, exe, uninst);
                 Log("uninstall.exe + registry ok");
 
                 try { File.Delete(zipPath); } catch { }
@@ -349,7 +348,7 @@ namespace CloudPCSetup {
                     if (MessageBox.Show(form, "安装完成，是否立即启动“个人云电脑”？", "个人云电脑",
                             MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) {
                         // 不等进程、不分离：直接起 CloudPC.exe，工作目录设成安装根目录
-                        ProcessStartInfo run = new ProcessStartInfo(shortcut);
+                        ProcessStartInfo run = new ProcessStartInfo(exe);
                         run.WorkingDirectory = dir;
                         Process.Start(run);
                     }
