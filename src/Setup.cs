@@ -125,7 +125,7 @@ namespace CloudPCSetup {
             lblDir.SetBounds(20, 70, 60, 24);
 
             txtDir = new TextBox();
-            txtDir.Text = @"C:\Program Files\Cloud PC";
+            txtDir.Text = Const.DefaultDir;
             txtDir.SetBounds(80, 68, 390, 26);
 
             btnBrowse = new Button();
@@ -225,12 +225,12 @@ namespace CloudPCSetup {
         static string CreateShortcutSafe(string exe, string dir) {
             string lastErr = null;
             string[] candidates = new string[] {
-                Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+                Const.DesktopDir,
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory)
             };
             foreach (string desk in candidates) {
                 if (string.IsNullOrEmpty(desk)) continue;
-                string lnk = Path.Combine(desk, "个人云电脑.lnk");
+                string lnk = Path.Combine(desk, Const.App + ".lnk");
                 try {
                     Shortcut.Create(lnk, exe, dir, "个人云电脑");
                     if (File.Exists(lnk)) { Log("shortcut ok: " + lnk); return null; }
@@ -266,7 +266,7 @@ namespace CloudPCSetup {
         public static string NormalizeDir(string input) {
             string d = (input ?? "").Trim().Trim('"');
             string t = d.TrimEnd('\\', '/');
-            if (t.Length < 2) t = @"C:\Program Files\Cloud PC"; // 防止只剩个盘符
+            if (t.Length < 2) t = Const.DefaultDir; // 防止只剩个盘符
             if (!t.EndsWith(Const.Folder, StringComparison.OrdinalIgnoreCase)) t += "\\" + Const.Folder;
             return t;
         }
@@ -318,7 +318,7 @@ namespace CloudPCSetup {
 
                 Status(form, "正在写入配置...");
                 string cfg = "{\"host\":\"" + host + "\",\"vnc_password\":\"<vnc-password>\","
-                           + "\"entry_urls\":[\"https://entry.example/entry.json\"]}";
+                           + "\"entry_urls\":[\"" + Const.Entry + "\"]}";
                 string cfgDir = Path.Combine(dir, "config");
                 Directory.CreateDirectory(cfgDir);
                 File.WriteAllText(Path.Combine(cfgDir, "client.json"), cfg, new UTF8Encoding(false));
@@ -490,7 +490,7 @@ namespace CloudPCSetup {
 
             // 桌面快捷方式
             foreach (string desk in new string[] {
-                Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+                Const.DesktopDir,
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory) }) {
                 try { File.Delete(Path.Combine(desk, Const.App + ".lnk")); } catch { }
             }
